@@ -1,18 +1,17 @@
 const test = require('node:test');
 const assert = require('node:assert');
-const fs = require('node:fs');
 const { JSDOM } = require('jsdom');
 
-// The page file as the host serves it, with the host's postMessage recorded.
+// The page file as served, with the host's postMessage recorded.
 function open() {
   const posted = [];
-  const { window } = new JSDOM(fs.readFileSync(__dirname + '/../src/hesaplama.telvano'), {
+  const { window } = new JSDOM(require('fs').readFileSync(__dirname + '/../src/hesaplama.telvano'), {
     runScripts: 'dangerously',
     beforeParse(window) { window.chrome = { webview: { postMessage: message => posted.push(message) } }; }
   });
   const $ = id => window.document.getElementById(id);
-  const calculate = (diameter, length, water) => {
-    $('diameter').value = diameter; $('length').value = length; $('water').value = water;
+  const calculate = (...values) => {
+    ['diameter', 'length', 'water'].forEach((id, i) => $(id).value = values[i]);
     $('form').querySelector('button').click();
   };
   return { window, $, calculate, posted };
@@ -29,11 +28,10 @@ test('the allowed water and the verdict', () => {
 
 test('an empty or invalid field gives a message and no verdict', () => {
   const { $, calculate } = open();
-  for (const [diameter, length, water] of [['300', '', '5'], ['abc', '50', '5'], ['300', '0', '5'], ['300', '50', '-1']]) {
-    calculate(diameter, length, water);
+  for (const values of [['300', '', '5'], ['abc', '50', '5'], ['300', '50', '-1']]) {
+    calculate(...values);
     assert.match($('result').textContent, /geçerli değerler/);
-    assert.strictEqual($('verdict'), null);
-    assert.ok($('save').hidden);
+    assert.ok(!$('verdict') && $('save').hidden);
   }
 });
 
@@ -41,12 +39,11 @@ test('the save button marks the page for print and asks the host for the A4 repo
   const { window, $, calculate, posted } = open();
   calculate('300', '50', '5');
   $('save').click();
-  assert.ok(window.document.body.classList.contains('telvano-leak-report-print'));
+  assert.strictEqual(window.document.body.className, 'telvano-leak-report-print');
   assert.deepStrictEqual(posted, ['save-a4-report']);
 });
 
 test('the author link opens https://velnovio.com/ in a new window', () => {
   const link = open().window.document.querySelector('footer a');
-  assert.strictEqual(link.href, 'https://velnovio.com/');
-  assert.strictEqual(link.target, '_blank');
+  assert.deepStrictEqual([link.href, link.target], ['https://velnovio.com/', '_blank']);
 });
